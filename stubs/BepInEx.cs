@@ -62,37 +62,23 @@ namespace BepInEx.Logging
 
 namespace BepInEx.Configuration
 {
-    public abstract class ConfigEntryBase
-    {
-        internal string Section;
-        internal string Key;
-        internal string Description;
-
-        internal abstract string Text();
-    }
-
-    public class ConfigEntry<T> : ConfigEntryBase
+    public class ConfigEntry<T>
     {
         public T Value { get; set; }
-
-        internal override string Text()
-        {
-            return Value is bool ? Value.ToString().ToLowerInvariant() : Convert.ToString(Value, CultureInfo.InvariantCulture);
-        }
     }
 
     public class ConfigFile
     {
         private readonly string m_path;
         private readonly Dictionary<string, string> m_read = new Dictionary<string, string>();
-        private readonly List<ConfigEntryBase> m_entries = new List<ConfigEntryBase>();
+        private readonly List<string> m_lines = new List<string>();
+        private string m_section;
 
         public ConfigFile(string path)
         {
             m_path = path;
-            if (!File.Exists(path)) return;
             string section = "";
-            foreach (string raw in File.ReadAllLines(path))
+            foreach (string raw in File.Exists(path) ? File.ReadAllLines(path) : new string[0])
             {
                 string line = raw.Trim();
                 int eq = line.IndexOf('=');
@@ -101,30 +87,17 @@ namespace BepInEx.Configuration
             }
         }
 
+        // A value read from the file wins over the default; the file is then written back with every bound setting.
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
         {
             string text;
             T value = m_read.TryGetValue(section + "/" + key, out text) ? (T)Convert.ChangeType(text, typeof(T), CultureInfo.InvariantCulture) : defaultValue;
-            ConfigEntry<T> entry = new ConfigEntry<T> { Section = section, Key = key, Description = description, Value = value };
-            m_entries.Add(entry);
-            Save();
-            return entry;
-        }
-
-        private void Save()
-        {
+            if (section != m_section) m_lines.Add("[" + (m_section = section) + "]");
+            text = Convert.ToString(value, CultureInfo.InvariantCulture);
+            m_lines.AddRange(new string[] { "", "## " + description, key + " = " + (value is bool ? text.ToLowerInvariant() : text), "" });
             Directory.CreateDirectory(Path.GetDirectoryName(m_path));
-            List<string> lines = new List<string>();
-            string section = null;
-            foreach (ConfigEntryBase e in m_entries)
-            {
-                if (e.Section != section) lines.Add("[" + (section = e.Section) + "]");
-                lines.Add("");
-                lines.Add("## " + e.Description);
-                lines.Add(e.Key + " = " + e.Text());
-                lines.Add("");
-            }
-            File.WriteAllLines(m_path, lines);
+            File.WriteAllLines(m_path, m_lines);
+            return new ConfigEntry<T> { Value = value };
         }
     }
 }

@@ -38,7 +38,9 @@ public class Heightmap : MonoBehaviour
     }
 
     // The game's terrain material, shared by every heightmap: a property of each kind snowcheck prints.
-    private static readonly Material s_terrainMaterial = TerrainMaterial();
+    private static readonly Material s_terrainMaterial = new Material(new Shader("Custom/Heightmap",
+        new string[] { "_Smoothness", "_SnowBlend", "_NoiseScale", "_Tint", "_DiffuseTex" },
+        new ShaderPropertyType[] { ShaderPropertyType.Float, ShaderPropertyType.Range, ShaderPropertyType.Vector, ShaderPropertyType.Color, ShaderPropertyType.Texture }));
 
     public int m_width = 64;
     private Material m_material = s_terrainMaterial;
@@ -48,19 +50,6 @@ public class Heightmap : MonoBehaviour
     private HeightmapBuilder.HMBuildData m_buildData;
     private Texture2D m_paintMask;
     private float[] m_heights;
-
-    private static Material TerrainMaterial()
-    {
-        Shader shader = new Shader("Custom/Heightmap", new string[] { "_Smoothness", "_SnowBlend", "_NoiseScale", "_Tint", "_DiffuseTex" },
-            new ShaderPropertyType[] { ShaderPropertyType.Float, ShaderPropertyType.Range, ShaderPropertyType.Vector, ShaderPropertyType.Color, ShaderPropertyType.Texture });
-        Material material = new Material(shader);
-        material.SetValue("_Smoothness", 0.2f);
-        material.SetValue("_SnowBlend", 1f);
-        material.SetValue("_NoiseScale", new Vector4(0.1f, 0.1f, 0f, 0f));
-        material.SetValue("_Tint", new Vector4(1f, 1f, 1f, 1f));
-        material.SetValue("_DiffuseTex", new Texture2D(1, 1) { name = "blank" });
-        return material;
-    }
 
     internal Vector3 VertexPosition(int x, int y)
     {
@@ -245,15 +234,9 @@ public class Terminal : MonoBehaviour
         InitTerminal();
     }
 
-    // Registers the game's own commands.
+    // Registers the game's own commands; none of them is stood in here.
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public static void InitTerminal()
-    {
-        new ConsoleCommand("help", "Lists the commands", args =>
-        {
-            foreach (ConsoleCommand c in s_commands.Values) args.Context.AddString(c.Command + " - " + c.Description);
-        });
-    }
+    public static void InitTerminal() { }
 
     public void AddString(string text)
     {
@@ -284,14 +267,10 @@ public class Terminal : MonoBehaviour
     {
         public ConsoleCommand(string command, string description, ConsoleEvent action, ConsoleOptionsFetcher optionsFetcher = null)
         {
-            Command = command;
-            Description = description;
             Action = action;
             s_commands[command] = this;
         }
 
-        public string Command { get; }
-        public string Description { get; }
         public ConsoleEvent Action { get; }
     }
 

@@ -1,32 +1,23 @@
 // Stand-in for the Unity engine: only the members SnowFix, the example and the other stand-ins call. Nothing is
-// rendered; objects, materials, textures and meshes just hold their data. A stand-in asset bundle is a text file
+// rendered: objects, textures and meshes just hold their data. A stand-in asset bundle is a text file
 // naming the shaders it holds, one a line. Logs go to standard error.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 
 namespace UnityEngine
 {
     public class Object
     {
-        private static readonly List<GameObject> s_live = new List<GameObject>();
+        internal static readonly List<GameObject> s_live = new List<GameObject>();
 
         public string name;
 
-        internal static void Register(GameObject go)
-        {
-            s_live.Add(go);
-        }
-
         public static T[] FindObjectsOfType<T>() where T : Object
         {
-            List<T> found = new List<T>();
-            foreach (GameObject go in s_live)
-            {
-                found.AddRange(go.Components.FindAll(c => c is T).ConvertAll(c => (T)(Object)c));
-            }
-            return found.ToArray();
+            return s_live.SelectMany(go => go.Components.OfType<T>()).ToArray();
         }
 
         public static void Destroy(GameObject go)
@@ -42,7 +33,7 @@ namespace UnityEngine
         public GameObject(string name)
         {
             this.name = name;
-            Register(this);
+            s_live.Add(this);
         }
 
         public Transform transform { get; } = new Transform();
@@ -61,7 +52,7 @@ namespace UnityEngine
 
         public T GetComponent<T>() where T : Component
         {
-            return (T)Components.Find(c => c is T);
+            return Components.OfType<T>().FirstOrDefault();
         }
     }
 
@@ -76,9 +67,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component { }
-
-    public class MonoBehaviour : Behaviour { }
+    public class MonoBehaviour : Component { }
 
     public class MeshRenderer : Component { }
 
@@ -115,14 +104,6 @@ namespace UnityEngine
     public struct Vector4
     {
         public float x, y, z, w;
-
-        public Vector4(float x, float y, float z, float w)
-        {
-            this.x = x;
-            this.y = y;
-            this.z = z;
-            this.w = w;
-        }
 
         public override string ToString()
         {
@@ -221,47 +202,32 @@ namespace UnityEngine
         }
     }
 
+    // Nothing is rendered, so a material holds no property values: each reads as its type's default.
     public class Material : Object
     {
-        private readonly Dictionary<string, object> m_values;
-
         public Material(Shader shader)
         {
             this.shader = shader;
-            m_values = new Dictionary<string, object>();
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader;
-            shaderKeywords = (string[])source.shaderKeywords.Clone();
-            m_values = new Dictionary<string, object>(source.m_values);
-        }
+        public Material(Material source) : this(source.shader) { }
 
         public Shader shader { get; set; }
         public string[] shaderKeywords { get; set; } = new string[0];
 
-        public void SetValue(string name, object value)
-        {
-            m_values[name] = value;
-        }
-
         public float GetFloat(string name)
         {
-            object v;
-            return m_values.TryGetValue(name, out v) ? (float)v : 0f;
+            return 0f;
         }
 
         public Vector4 GetVector(string name)
         {
-            object v;
-            return m_values.TryGetValue(name, out v) ? (Vector4)v : new Vector4();
+            return new Vector4();
         }
 
         public Texture GetTexture(string name)
         {
-            object v;
-            return m_values.TryGetValue(name, out v) ? (Texture)v : null;
+            return null;
         }
     }
 
@@ -297,9 +263,9 @@ namespace UnityEngine
 
     public class Mesh : Object
     {
-        public Vector3[] vertices { get; set; } = new Vector3[0];
+        public Vector3[] vertices { get; set; }
         public int vertexCount => vertices.Length;
-        public Color32[] colors32 { get; set; } = new Color32[0];
+        public Color32[] colors32 { get; set; }
     }
 
     public class AssetBundle : Object
@@ -313,13 +279,7 @@ namespace UnityEngine
 
         public T[] LoadAllAssets<T>() where T : Object
         {
-            List<T> assets = new List<T>();
-            foreach (string n in m_shaderNames)
-            {
-                T shader = new Shader(n.Trim(), new string[0], new Rendering.ShaderPropertyType[0]) as T;
-                if (shader != null && n.Trim().Length > 0) assets.Add(shader);
-            }
-            return assets.ToArray();
+            return m_shaderNames.Where(n => n.Trim().Length > 0).Select(n => new Shader(n.Trim(), new string[0], new Rendering.ShaderPropertyType[0])).OfType<T>().ToArray();
         }
     }
 }
