@@ -49,7 +49,6 @@ public class Heightmap : MonoBehaviour
     private Mesh m_renderMesh;
     private HeightmapBuilder.HMBuildData m_buildData;
     private Texture2D m_paintMask;
-    private float[] m_heights;
 
     internal Vector3 VertexPosition(int x, int y)
     {
@@ -71,14 +70,12 @@ public class Heightmap : MonoBehaviour
         Vector3[] vertices = new Vector3[n * n];
         Color32[] colors = new Color32[n * n];
         Color[] paint = new Color[n * n];
-        m_heights = new float[n * n];
         m_buildData = new HeightmapBuilder.HMBuildData { m_baseMask = new Color[n * n] };
         for (int i = 0; i < n * n; i++)
         {
             Vector3 p = VertexPosition(i % n, i / n);
             Biome biome = GetBiome(p, 0.02f, false);
-            m_heights[i] = wg.GetBiomeHeight(biome, p.x, p.z, out m_buildData.m_baseMask[i], false, false);
-            vertices[i] = new Vector3(p.x, m_heights[i], p.z);
+            vertices[i] = new Vector3(p.x, wg.GetBiomeHeight(biome, p.x, p.z, out m_buildData.m_baseMask[i], false, false), p.z);
             colors[i] = GetBiomeColor(biome);
             paint[i] = tc != null && tc.m_modifiedPaint[i] ? tc.m_paintMask[i] : m_buildData.m_baseMask[i];
         }
@@ -147,7 +144,7 @@ public class Heightmap : MonoBehaviour
 
     public float GetHeight(int x, int y)
     {
-        return m_heights[y * (m_width + 1) + x];
+        return m_renderMesh.vertices[y * (m_width + 1) + x].y;
     }
 }
 
