@@ -262,26 +262,23 @@ namespace SnowFix
                     if (vi >= 0 && vi < cols.Length) vc = cols[vi].ToString();
                 }
                 // "*" marks samples where vanilla IsDeepnorth is true.
-                Print(args, System.String.Format("dz={0,3} z={1:0} vanillaDN={2} liveG={3:0.00} meshVertexColor={4} height={5:0.0}", d, p.z, WorldGenerator.IsDeepnorth(p.x, p.z) ? "*" : " ", h2.GetCultivationMask(p), vc, h2.GetHeight(px(h2, p), py(h2, p))));
+                Print(args, System.String.Format("dz={0,3} z={1:0} vanillaDN={2} liveG={3:0.00} meshVertexColor={4} height={5:0.0}", d, p.z, WorldGenerator.IsDeepnorth(p.x, p.z) ? "*" : " ", h2.GetCultivationMask(p), vc, h2.GetHeight(VertexX(h2, p), VertexY(h2, p))));
             }
             DumpMaterial(args, hm);
         }
 
-        private static int px(Heightmap h, Vector3 p)
+        private static int VertexX(Heightmap h, Vector3 p)
         {
             int ox, oy;
             h.WorldToVertexMask(p, out ox, out oy);
             return ox;
         }
 
-        private static int py(Heightmap h, Vector3 p)
+        private static int VertexY(Heightmap h, Vector3 p)
         {
             int ox, oy;
-            // WorldToVertexMask's outputs are taken in reverse order here, so py returns the first
-            // output (the same value px returns) and the height lookup in the probe line uses it
-            // for both coordinates.
-            h.WorldToVertexMask(p, out oy, out ox);
-            return ox;
+            h.WorldToVertexMask(p, out ox, out oy);
+            return oy;
         }
 
         private static void DumpMaterial(Terminal.ConsoleEventArgs args, Heightmap hm)
